@@ -120,11 +120,11 @@ internal sealed class Manager : Window {
   var item = saved.SelectedItem as Item;
   openButton.IsEnabled = !busy && item != null;
   string path = item == null ? null : item.FileName;
-  // A repeated path skips reloading the same preview.
+  // The caption follows the item even when a repeated path skips reloading the same preview.
+  previewName.Text = item == null ? "" : item.Name;
   if (previewFile == path) return;
   previewFile = path;
   preview.Source = null;
-  previewName.Text = item == null ? "" : item.Name;
   if (path == null) return;
   try {
    var image = await Task.Run(() => RolePack.ReadPreview(path));
