@@ -123,7 +123,7 @@ namespace Telrilio.Helper
             // options abort after 30 seconds below 256 bytes per second.
             var info = new ProcessStartInfo { FileName = curl, Arguments =
                 "--disable --fail --silent --proto =https --connect-timeout 15 --max-time 300 --speed-time 30 --speed-limit 256 --max-filesize " +
-                201326592 + " https://packs.example/packs/" + slug + "/" + slug + ".zip",
+                RolePack.MaxBytes + " https://packs.example/packs/" + slug + "/" + slug + ".zip",
                 UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
             using (var process = Process.Start(info))
             {
@@ -163,7 +163,7 @@ namespace Telrilio.Helper
                     var size = response.Content.Headers.ContentLength;
                     // A declared oversize body is rejected before reading; Save still enforces the
                     // cap when the length is absent or false.
-                    if (size.HasValue && size.Value > 201326592L) throw new InvalidDataException();
+                    if (size.HasValue && size.Value > RolePack.MaxBytes) throw new InvalidDataException();
                     using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                     using (link.Token.Register(stream.Dispose))
                     {
@@ -190,7 +190,7 @@ namespace Telrilio.Helper
                     {
                         // Checked before writing, so the file never exceeds the cap even by one
                         // chunk.
-                        if (output.Length + read > 201326592L) throw new InvalidDataException();
+                        if (output.Length + read > RolePack.MaxBytes) throw new InvalidDataException();
                         cancel.ThrowIfCancellationRequested();
                         output.Write(buffer, 0, read);
                         if (progress != null && length > 0)
