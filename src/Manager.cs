@@ -95,11 +95,11 @@ internal sealed class Manager : Window {
   try {
    // Importing hands the file to the store, while opening builds the saved role from the file
    // directly; both run off the UI thread.
-   var saved = await Task.Run(() => importing ? Program.Store.Import(file) : new SavedRole { Hash = Library.Digest(file), Path = file, Pack = RolePack.Read(file) });
+   var role = await Task.Run(() => importing ? Program.Store.Import(file) : new SavedRole { Hash = Library.Digest(file), Path = file, Pack = RolePack.Read(file) });
    // If the window closed during the work, no pet is shown.
    if (!IsLoaded) return;
-   Program.ShowPet(saved); Refresh();
-   status.Text = saved.Pack.Name;
+   Program.ShowPet(role); Refresh();
+   status.Text = role.Pack.Name;
   } catch (Exception) {
    Error();
   } finally {

@@ -213,19 +213,19 @@ namespace Telrilio.Helper
                 // A session-local mutex named by digest serialises stores of the same content
                 // across processes. An abandoned mutex is treated as acquired, and a 15-second
                 // wait that fails becomes IOException.
-                using (var file = new Mutex(false, "Local\\TorveNex.Save." + digest))
+                using (var gate = new Mutex(false, "Local\\TorveNex.Save." + digest))
                 {
                     bool owned = false;
                     try
                     {
-                        try { owned = file.WaitOne(TimeSpan.FromSeconds(15)); }
+                        try { owned = gate.WaitOne(TimeSpan.FromSeconds(15)); }
                         catch (AbandonedMutexException) { owned = true; }
                         if (!owned) throw new IOException();
                         if (!File.Exists(destination)) File.Move(temp, destination);
                         else if (Digest(destination) != digest) File.Replace(temp, destination, null);
                         File.WriteAllText(System.IO.Path.ChangeExtension(destination, ".name"), pack.Name);
                     }
-                    finally { if (owned) file.ReleaseMutex(); }
+                    finally { if (owned) gate.ReleaseMutex(); }
                 }
                 pack.SourcePath = destination;
                 return new SavedRole { Hash = digest, Path = destination, Pack = pack };
