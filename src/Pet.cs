@@ -68,7 +68,7 @@ namespace Telrilio.Helper
         /// after either is dropped.
         /// </summary>
         int tapIndex, tapTicks, tapRequest;
-        int skatesUntilVariation;
+        int favoritesUntilVariation;
         int activitiesUntilSurprise;
         bool tapPending;
         /// <summary>
@@ -113,7 +113,7 @@ namespace Telrilio.Helper
         internal Pet(RolePack role, string preferencesFile = null)
         {
             pack = role;
-            skatesUntilVariation = rhythm.Next(2, 5);
+            favoritesUntilVariation = rhythm.Next(2, 5);
             activitiesUntilSurprise = rhythm.Next(6, 10);
             preferences = preferencesFile;
             SizePercent = SpeedPercent = 100;
@@ -132,7 +132,7 @@ namespace Telrilio.Helper
             var frames = (role.Walk ?? role.Idle).Concat(role.Idle ?? role.Walk);
             // The largest frame side is scaled toward 160 units, but frames are never enlarged
             // more than 1.5 times.
-            baseScale = Math.Min(3.0 / 2, 160 / frames.Max(f => Math.Max(f.Width, f.Height)));
+            baseScale = Math.Min(1.5, 160 / frames.Max(f => Math.Max(f.Width, f.Height)));
             // Example: Tick 50 at SpeedPercent 200 gives 50*100/200 = 25 ms, so speed changes the
             // tick rate, not the step sizes.
             timer.Interval = TimeSpan.FromMilliseconds(pack.Tick * 100.0 / SpeedPercent);
@@ -463,10 +463,10 @@ namespace Telrilio.Helper
             else
             {
                 action = upcoming.Dequeue();
-                if (action == pack.Favorite && pack.FavoriteVariation != null && --skatesUntilVariation == 0)
+                if (action == pack.Favorite && pack.FavoriteVariation != null && --favoritesUntilVariation == 0)
                 {
                     action = pack.FavoriteVariation;
-                    skatesUntilVariation = rhythm.Next(3, 6);
+                    favoritesUntilVariation = rhythm.Next(3, 6);
                 }
             }
             LoadAndPlay(action, true);
