@@ -57,15 +57,15 @@ namespace Telrilio.Helper {
 			try {
 			Store = new Library(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Telrilio", "DesktopHelper", "Characters"));
 			app.Startup += async (s, e) => {
-				var registeredPath = args.Length == 1 ? args[0] : null;
+				var link = args.Length == 1 ? args[0] : null;
 				bool setupMode = args.Length == 2 && args[0] == "--setup-file";
 				if (setupMode) {
 					var name = Regex.Match(args[1], @"\Atelrilio-helper--([a-z0-9][a-z0-9-]{0,149})--([a-f0-9]{64})(?: \(\d+\))?\.exe\z");
-					if (name.Success) registeredPath = "telrilio-desktop://add/" + name.Groups[1].Value + "/" + name.Groups[2].Value;
+					if (name.Success) link = "telrilio-desktop://add/" + name.Groups[1].Value + "/" + name.Groups[2].Value;
 				}
 				// No arguments, or a setup name that doesn't match, opens the library. Any other
 				// argument shape, or a failed launch, shows the library with an error.
-				if (registeredPath == null && (setupMode || args.Length == 0)) ShowLibrary(); else try { if (registeredPath == null) throw new InvalidDataException(); await Launch(registeredPath); } catch { ShowLibrary(); manager.Error(); }
+				if (link == null && (setupMode || args.Length == 0)) ShowLibrary(); else try { if (link == null) throw new InvalidDataException(); await Launch(link); } catch { ShowLibrary(); manager.Error(); }
 				app.ShutdownMode = ShutdownMode.OnLastWindowClose;
 				// If the character was already shown elsewhere, no window opened, so the process
 				// ends here.
@@ -127,11 +127,11 @@ namespace Telrilio.Helper {
 				status.SetResourceReference(Control.BackgroundProperty, "Night");
 				status.SetResourceReference(Control.ForegroundProperty, "Ink");
 				var finished = false;
-				var waitClosed = false;
+				var statusClosed = false;
 				// A user closing the window cancels the work, and finished keeps the close in
 				// finally from doing so.
 				status.Closed += delegate {
-					waitClosed = true;
+					statusClosed = true;
 					if (!finished) cancel.Cancel();
 				};
 				var progress = new Progress<int>(percent => {
@@ -154,7 +154,7 @@ namespace Telrilio.Helper {
 				}
 				finally {
 					finished = true;
-					if (!waitClosed) status.Close();
+					if (!statusClosed) status.Close();
 				}
 			}
 		}
