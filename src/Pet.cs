@@ -496,7 +496,7 @@ namespace Telrilio.Helper
         void Fit()
         {
             var area = WorkArea();
-            var right = Width;
+            var oldWidth = Width;
             var oldBaseline = baseline;
             // Left and Top are NaN until the constructor first positions the window.
             var placed = !double.IsNaN(Left) && !double.IsNaN(Top);
@@ -511,7 +511,7 @@ namespace Telrilio.Helper
             Height = Math.Max(24, (anchorY + below) * scale);
             if (placed)
             {
-                Left = Clamp(Left + (right - Width) / 2, area.Left, area.Right - Width);
+                Left = Clamp(Left + (oldWidth - Width) / 2, area.Left, area.Right - Width);
                 Top = Clamp(Top + oldBaseline - baseline, area.Top, area.Bottom - Height);
                 groundedTop = Clamp(groundedTop + oldBaseline - baseline, area.Top, area.Bottom - Height);
             }
